@@ -1,0 +1,141 @@
+using System;
+using System.CodeDom.Compiler;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+using System.Threading;
+
+using ManagedAppContainer;
+using Microsoft.CSharp;
+using Xunit;
+
+namespace ManagedAppContainer.Tests
+{
+    /// <summary>
+    /// Runs scripts through Controller as a host does
+    /// </summary>
+    public class ControllerTests
+    {
+        // The folder of ManagedAppContainer.dll, where the scripts lie and the host works
+        private static readonly String strOutputPath = Path.GetDirectoryName( typeof( Controller ).Assembly.Location );
+
+        private readonly Controller controller = new Controller();
+
+        // A C# script Name.Name that answers with a prefix, the body, REMOTE_ADDR and parameters
+        private static String CSharpScript( String strName, String strStatement )
+        {
+            return "using System.Collections; using System.Text;\n"
+                + "namespace " + strName + " {\n"
+                + "public class " + strName + " : ManagedAppContainer.Proxy {\n"
+                + "public override void Execute( byte[] b, Hashtable env, ref byte[] io ) {\n"
+                + strStatement + "\n"
+                + "} } }\n";
+        }
+
+        private static String EchoStatement( String strPrefix )
+        {
+            return "io = Encoding.UTF8.GetBytes( \"" + strPrefix + ":\" + Encoding.UTF8.GetString( b ) + \"|\" "
+                + "+ Encoding.UTF8.GetString( (byte[]) env[\"REMOTE_ADDR\"] ) + \"|\" + Encoding.UTF8.GetString( io ) );";
+        }
+
+        private static String WriteScript( String strFileName, String strSource )
+        {
+            String strPath = Path.Combine( strOutputPath, strFileName );
+            File.WriteAllText( strPath, strSource );
+            return strPath;
+        }
+
+        // One request: the return value and the output as text
+        private int Request( int nLanguage, String strPath, out String strOutput )
+        {
+            int nReturnValue = 0;
+            byte[] buffer = Encoding.UTF8.GetBytes( "p=1" );
+            controller.Execute( ref nReturnValue, nLanguage, strPath, Encoding.UTF8.GetBytes( "body" ), Encoding.UTF8.GetBytes( "10.1.2.3" ), ref buffer );
+            strOutput = Encoding.UTF8.GetString( buffer );
+            return nReturnValue;
+        }
+
+        // Waits briefly and asks again, for a bounded time, while the answer is 1 (compiling).
+        // Asking again at once could queue a second build of a changed script before the first
+        // has started.
+        private int AskAgainWhileCompiling( int nLanguage, String strPath, out String strOutput )
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            int nReturnValue;
+            do
+            {
+                Thread.Sleep( 100 );
+                nReturnValue = Request( nLanguage, strPath, out strOutput );
+            }
+            while( nReturnValue == 1 && watch.Elapsed.TotalSeconds < 60 );
+            return nReturnValue;
+        }
+
+        [Fact]
+        public void CSharpScriptCompilesThenRuns()
+        {
+            String strPath = WriteScript( "RunsCs.cs", CSharpScript( "RunsCs", EchoStatement( "cs" ) ) );
+            String strOutput;
+
+            Assert.Equal( 1, Request( 0, strPath, out strOutput ) );
+            Assert.Equal( 0, AskAgainWhileCompiling( 0, strPath, out strOutput ) );
+            Assert.Equal( "cs:body|10.1.2.3|p=1", strOutput );
+        }
+
+        [Fact]
+        public void ChangedScriptIsRebuilt()
+        {
+            String strPath = WriteScript( "Changes.cs", CSharpScript( "Changes", EchoStatement( "old" ) ) );
+            String strOutput;
+            Assert.Equal( 1, Request( 0, strPath, out strOutput ) );
+            Assert.Equal( 0, AskAgainWhileCompiling( 0, strPath, out strOutput ) );
+            Assert.Equal( "old:body|10.1.2.3|p=1", strOutput );
+
+            WriteScript( "Changes.cs", CSharpScript( "Changes", EchoStatement( "new" ) ) );
+            File.SetLastWriteTime( strPath, DateTime.Now.AddMinutes( 1 ) );
+
+            Assert.Equal( 1, Request( 0, strPath, out strOutput ) );
+            Assert.Equal( 0, AskAgainWhileCompiling( 0, strPath, out strOutput ) );
+            Assert.Equal( "new:body|10.1.2.3|p=1", strOutput );
+        }
+
+        [Fact]
+        public void ReadyLibraryRunsAtOnce()
+        {
+            String strSourcePath = WriteScript( "ReadyLib.src", CSharpScript( "ReadyLib", EchoStatement( "lib" ) ) );
+            String strPath = Path.Combine( strOutputPath, "ReadyLib.dll" );
+            CompilerParameters cp = new CompilerParameters( new String[] { "ManagedAppContainer.dll" }, strPath );
+            CompilerResults cr = new CSharpCodeProvider().CompileAssemblyFromFile( cp, strSourcePath );
+            Assert.False( cr.Errors.HasErrors );
+            String strOutput;
+
+            Assert.Equal( 0, Request( 3, strPath, out strOutput ) );
+            Assert.Equal( "lib:body|10.1.2.3|p=1", strOutput );
+        }
+
+        [Fact]
+        public void FailuresAnswerWithTheirCodes()
+        {
+            String strOutput;
+
+            // A compile error answers 2 with one line an error
+            String strBroken = WriteScript( "Broken.cs", CSharpScript( "Broken", "io = ;" ) );
+            Assert.Equal( 1, Request( 0, strBroken, out strOutput ) );
+            Assert.Equal( 2, AskAgainWhileCompiling( 0, strBroken, out strOutput ) );
+            Assert.Matches( "^(Ln \\d+ Col \\d+: [^\n]+\n)+$", strOutput );
+
+            // A missing file answers 3
+            Assert.Equal( 3, Request( 0, Path.Combine( strOutputPath, "Missing.cs" ), out strOutput ) );
+
+            // A script that throws answers 2 with its message
+            String strThrows = WriteScript( "Throws.cs", CSharpScript( "Throws", "throw new System.InvalidOperationException( \"script failed\" );" ) );
+            Assert.Equal( 1, Request( 0, strThrows, out strOutput ) );
+            Assert.Equal( 2, AskAgainWhileCompiling( 0, strThrows, out strOutput ) );
+            Assert.Equal( "script failed", strOutput );
+
+            // A compiled script whose file is then deleted answers 3
+            File.Delete( strThrows );
+            Assert.Equal( 3, Request( 0, strThrows, out strOutput ) );
+        }
+    }
+}
