@@ -114,6 +114,22 @@ namespace ManagedAppContainer.Tests
         }
 
         [Fact]
+        public void VisualBasicScriptCompilesThenRuns()
+        {
+            String strPath = WriteScript( "RunsVb.vb",
+                "Imports System.Collections\nImports System.Text\n"
+                + "Namespace RunsVb\nPublic Class RunsVb\nInherits ManagedAppContainer.Proxy\n"
+                + "Public Overrides Sub Execute(b As Byte(), env As Hashtable, ByRef io As Byte())\n"
+                + "io = Encoding.UTF8.GetBytes(\"vb:\" & Encoding.UTF8.GetString(b) & \"|\" & Encoding.UTF8.GetString(CType(env(\"REMOTE_ADDR\"), Byte())) & \"|\" & Encoding.UTF8.GetString(io))\n"
+                + "End Sub\nEnd Class\nEnd Namespace\n" );
+            String strOutput;
+
+            Assert.Equal( 1, Request( 1, strPath, out strOutput ) );
+            Assert.Equal( 0, AskAgainWhileCompiling( 1, strPath, out strOutput ) );
+            Assert.Equal( "vb:body|10.1.2.3|p=1", strOutput );
+        }
+
+        [Fact]
         public void FailuresAnswerWithTheirCodes()
         {
             String strOutput;
