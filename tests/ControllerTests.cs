@@ -50,7 +50,7 @@ namespace ManagedAppContainer.Tests
         {
             int nReturnValue = 0;
             byte[] buffer = Encoding.UTF8.GetBytes( "p=1" );
-            controller.Execute( ref nReturnValue, nLanguage, strPath, Encoding.UTF8.GetBytes( "body" ), Encoding.UTF8.GetBytes( "10.1.2.3" ), ref buffer );
+            controller.Execute( ref nReturnValue, nLanguage, strPath, Encoding.UTF8.GetBytes( "body" ), Encoding.UTF8.GetBytes( "127.0.0.1" ), ref buffer );
             strOutput = Encoding.UTF8.GetString( buffer );
             return nReturnValue;
         }
@@ -79,7 +79,7 @@ namespace ManagedAppContainer.Tests
 
             Assert.Equal( 1, Request( 0, strPath, out strOutput ) );
             Assert.Equal( 0, AskAgainWhileCompiling( 0, strPath, out strOutput ) );
-            Assert.Equal( "cs:body|10.1.2.3|p=1", strOutput );
+            Assert.Equal( "cs:body|127.0.0.1|p=1", strOutput );
         }
 
         [Fact]
@@ -89,14 +89,14 @@ namespace ManagedAppContainer.Tests
             String strOutput;
             Assert.Equal( 1, Request( 0, strPath, out strOutput ) );
             Assert.Equal( 0, AskAgainWhileCompiling( 0, strPath, out strOutput ) );
-            Assert.Equal( "old:body|10.1.2.3|p=1", strOutput );
+            Assert.Equal( "old:body|127.0.0.1|p=1", strOutput );
 
             WriteScript( "Changes.cs", CSharpScript( "Changes", EchoStatement( "new" ) ) );
             File.SetLastWriteTime( strPath, DateTime.Now.AddMinutes( 1 ) );
 
             Assert.Equal( 1, Request( 0, strPath, out strOutput ) );
             Assert.Equal( 0, AskAgainWhileCompiling( 0, strPath, out strOutput ) );
-            Assert.Equal( "new:body|10.1.2.3|p=1", strOutput );
+            Assert.Equal( "new:body|127.0.0.1|p=1", strOutput );
         }
 
         [Fact]
@@ -110,7 +110,7 @@ namespace ManagedAppContainer.Tests
             String strOutput;
 
             Assert.Equal( 0, Request( 3, strPath, out strOutput ) );
-            Assert.Equal( "lib:body|10.1.2.3|p=1", strOutput );
+            Assert.Equal( "lib:body|127.0.0.1|p=1", strOutput );
         }
 
         [Fact]
@@ -126,7 +126,7 @@ namespace ManagedAppContainer.Tests
 
             Assert.Equal( 1, Request( 1, strPath, out strOutput ) );
             Assert.Equal( 0, AskAgainWhileCompiling( 1, strPath, out strOutput ) );
-            Assert.Equal( "vb:body|10.1.2.3|p=1", strOutput );
+            Assert.Equal( "vb:body|127.0.0.1|p=1", strOutput );
         }
 
         [Fact]
