@@ -26,12 +26,12 @@ namespace Example
 
             Controller controller = new Controller();
             int nReturnValue;
-            byte[] buffer;
+            // Execute leaves the buffer alone while it answers 1, so it is filled once
+            byte[] buffer = Encoding.UTF8.GetBytes( strParameters );
             // Ask again while the script is being compiled
             do
             {
                 nReturnValue = 0;
-                buffer = Encoding.UTF8.GetBytes( strParameters );
                 controller.Execute( ref nReturnValue, nLanguage, strScriptPath, strEntityBody, strIPAddress, ref buffer );
                 if( nReturnValue == 1 )
                 {
