@@ -339,6 +339,12 @@ namespace ManagedAppContainer
                         // Perform assembly was executed
                         if( nLanguage == 3 )
                         {
+                            // A changed assembly is reloaded under the writer lock, and the time is
+                            // checked again there, since another request may have reloaded it
+                            if( File.GetLastWriteTime( strScriptPath ).CompareTo( desc.modification ) > 0 )
+                            {
+                                rwlMapScriptPath.UpgradeToWriterLock( -1 );
+                            }
                             // Assembly was changed
                             if( File.GetLastWriteTime( strScriptPath ).CompareTo( desc.modification ) > 0 )
                             {

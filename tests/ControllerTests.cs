@@ -1,5 +1,6 @@
 using System;
 using System.CodeDom.Compiler;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
@@ -71,6 +72,29 @@ namespace ManagedAppContainer.Tests
             return nReturnValue;
         }
 
+        // Several requests at once, each on a thread of its own: their return values
+        private int[] RequestAtOnce( int nLanguage, String strPath, String[] outputs )
+        {
+            int[] returnValues = new int[outputs.Length];
+            Barrier barrier = new Barrier( outputs.Length );
+            Thread[] threads = new Thread[outputs.Length];
+            for( int i=0; i<threads.Length; i++ )
+            {
+                int n = i;
+                threads[n] = new Thread( () =>
+                {
+                    barrier.SignalAndWait();
+                    returnValues[n] = Request( nLanguage, strPath, out outputs[n] );
+                } );
+                threads[n].Start();
+            }
+            foreach( Thread thread in threads )
+            {
+                thread.Join();
+            }
+            return returnValues;
+        }
+
         [Fact]
         public void CSharpScriptCompilesThenRuns()
         {
@@ -102,7 +126,9 @@ namespace ManagedAppContainer.Tests
         [Fact]
         public void ReadyLibraryRunsAtOnce()
         {
-            String strSourcePath = WriteScript( "ReadyLib.src", CSharpScript( "ReadyLib", EchoStatement( "lib" ) ) );
+            // The library answers with the name of its domain after the echo
+            String strSourcePath = WriteScript( "ReadyLib.src", CSharpScript( "ReadyLib", EchoStatement( "lib" )
+                + " io = Encoding.UTF8.GetBytes( Encoding.UTF8.GetString( io ) + \"|\" + System.AppDomain.CurrentDomain.FriendlyName );" ) );
             String strPath = Path.Combine( strOutputPath, "ReadyLib.dll" );
             CompilerParameters cp = new CompilerParameters( new String[] { "ManagedAppContainer.dll" }, strPath );
             CompilerResults cr = new CSharpCodeProvider().CompileAssemblyFromFile( cp, strSourcePath );
@@ -110,7 +136,14 @@ namespace ManagedAppContainer.Tests
             String strOutput;
 
             Assert.Equal( 0, Request( 3, strPath, out strOutput ) );
-            Assert.Equal( "lib:body|127.0.0.1|p=1", strOutput );
+            Assert.StartsWith( "lib:body|127.0.0.1|p=1|MAC", strOutput );
+
+            // Requests that come at once after the library changed share one new domain
+            File.SetLastWriteTime( strPath, DateTime.Now.AddMinutes( 1 ) );
+            String[] outputs = new String[4];
+            Assert.Equal( new int[] { 0, 0, 0, 0 }, RequestAtOnce( 3, strPath, outputs ) );
+            Assert.NotEqual( strOutput, outputs[0] );
+            Assert.Single( new HashSet<String>( outputs ) );
         }
 
         [Fact]
