@@ -391,11 +391,24 @@ namespace ManagedAppContainer
                             // The source was changed
                             if( File.GetLastWriteTime( strScriptPath ).CompareTo( desc.modification ) > 0 )
                             {
+                                // Under the writer lock the null placeholder marks the rebuild as
+                                // pending, so later requests answer 1 rather than queue a build of
+                                // their own. A request that finds it marked already queues none.
+                                rwlMapScriptPath.UpgradeToWriterLock( -1 );
+                                bool bQueue = mapScriptPath[strScriptPath] == objdesc;
+                                if( bQueue )
+                                {
+                                    desc.Unload();
+                                    mapScriptPath[strScriptPath] = null;
+                                }
                                 // It returns its effect is various since the cache was carried out, and the judgment
                                 rwlMapScriptPath.ReleaseLock();
                                 nReturnValue = 1;
                                 // Start of the compilation
-                                ThreadPool.QueueUserWorkItem( new WaitCallback( CallbackCompileScript ), new CompileScriptState( this, nLanguage, strScriptPath ) );
+                                if( bQueue )
+                                {
+                                    ThreadPool.QueueUserWorkItem( new WaitCallback( CallbackCompileScript ), new CompileScriptState( this, nLanguage, strScriptPath ) );
+                                }
                             }
                             else
                             {

@@ -56,9 +56,7 @@ namespace ManagedAppContainer.Tests
             return nReturnValue;
         }
 
-        // Waits briefly and asks again, for a bounded time, while the answer is 1 (compiling).
-        // Asking again at once could queue a second build of a changed script before the first
-        // has started.
+        // Waits briefly and asks again, for a bounded time, while the answer is 1 (compiling)
         private int AskAgainWhileCompiling( int nLanguage, String strPath, out String strOutput )
         {
             Stopwatch watch = Stopwatch.StartNew();
@@ -115,12 +113,17 @@ namespace ManagedAppContainer.Tests
             Assert.Equal( 0, AskAgainWhileCompiling( 0, strPath, out strOutput ) );
             Assert.Equal( "old:body|127.0.0.1|p=1", strOutput );
 
-            WriteScript( "Changes.cs", CSharpScript( "Changes", EchoStatement( "new" ) ) );
+            // The new version notes each domain it is loaded into
+            File.Delete( "Changes.log" );
+            WriteScript( "Changes.cs", CSharpScript( "Changes", EchoStatement( "new" ) )
+                .Replace( "public override", "public Changes() { System.IO.File.AppendAllText( \"Changes.log\", \"loaded\\n\" ); } public override" ) );
             File.SetLastWriteTime( strPath, DateTime.Now.AddMinutes( 1 ) );
 
-            Assert.Equal( 1, Request( 0, strPath, out strOutput ) );
+            // Requests that come at once after the change start one build between them
+            RequestAtOnce( 0, strPath, new String[4] );
             Assert.Equal( 0, AskAgainWhileCompiling( 0, strPath, out strOutput ) );
             Assert.Equal( "new:body|127.0.0.1|p=1", strOutput );
+            Assert.Equal( "loaded\n", File.ReadAllText( "Changes.log" ) );
         }
 
         [Fact]
