@@ -694,8 +694,14 @@ namespace ManagedAppContainer
                     {
                         File.Delete( strAssemblyPath );
                     }
-                    catch(Exception)
-                    {}
+                    catch( Exception e )
+                    {
+                        // The old library can't be replaced, so the failure is kept like a
+                        // compile error and nothing is built
+                        desc.strError = e.Message;
+                        rwlMapScriptPath.ReleaseLock();
+                        return;
+                    }
                 }
 
                 // Setting of the file name of the output
@@ -764,8 +770,15 @@ namespace ManagedAppContainer
                     rwlMapScriptPath.ReleaseLock();
                 }
             }
-            catch( Exception )
+            catch( Exception e )
             {
+                // The failure, such as a compiler that can't be started, is kept like a compile
+                // error, so later requests get its message until the file changes
+                AssemblyDescriptor desc = mapScriptPath[strScriptPath] as AssemblyDescriptor;
+                if( desc != null )
+                {
+                    desc.strError = e.Message;
+                }
                 // unlock cache area
                 rwlMapScriptPath.ReleaseLock();
             }
