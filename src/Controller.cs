@@ -295,7 +295,7 @@ namespace ManagedAppContainer
             )
         {
             // lock cache area
-            rwlMapScriptPath.AcquireReaderLock( -1 );
+            rwlMapScriptPath.AcquireReaderLock( Timeout.Infinite );
             try
             {
                 if( mapScriptPath.ContainsKey( strScriptPath ) )
@@ -310,7 +310,7 @@ namespace ManagedAppContainer
                             // ReleaseLock below releases every lock this thread holds, including
                             // the writer lock gained by upgrading, so no matching downgrade is
                             // needed.
-                            rwlMapScriptPath.UpgradeToWriterLock( -1 );
+                            rwlMapScriptPath.UpgradeToWriterLock( Timeout.Infinite );
                             mapScriptPath.Remove( strScriptPath );
                             rwlMapScriptPath.ReleaseLock();
                             nReturnValue = 3;
@@ -327,7 +327,7 @@ namespace ManagedAppContainer
                         // File check
                         if( !File.Exists( strScriptPath ) )
                         {
-                            rwlMapScriptPath.UpgradeToWriterLock( -1 );
+                            rwlMapScriptPath.UpgradeToWriterLock( Timeout.Infinite );
                             desc.Unload();
                             mapScriptPath.Remove( strScriptPath );
                             rwlMapScriptPath.ReleaseLock();
@@ -343,7 +343,7 @@ namespace ManagedAppContainer
                             // checked again there, since another request may have reloaded it
                             if( File.GetLastWriteTime( strScriptPath ).CompareTo( desc.modification ) > 0 )
                             {
-                                rwlMapScriptPath.UpgradeToWriterLock( -1 );
+                                rwlMapScriptPath.UpgradeToWriterLock( Timeout.Infinite );
                             }
                             // Assembly was changed
                             if( File.GetLastWriteTime( strScriptPath ).CompareTo( desc.modification ) > 0 )
@@ -394,7 +394,7 @@ namespace ManagedAppContainer
                                 // Under the writer lock the null placeholder marks the rebuild as
                                 // pending, so later requests answer 1 rather than queue a build of
                                 // their own. A request that finds it marked already queues none.
-                                rwlMapScriptPath.UpgradeToWriterLock( -1 );
+                                rwlMapScriptPath.UpgradeToWriterLock( Timeout.Infinite );
                                 bool bQueue = mapScriptPath[strScriptPath] == objdesc;
                                 if( bQueue )
                                 {
@@ -446,7 +446,7 @@ namespace ManagedAppContainer
                     ////////////////////////////
                     // There was not when Cache
                     // lock cache area
-                    rwlMapScriptPath.UpgradeToWriterLock( -1 );
+                    rwlMapScriptPath.UpgradeToWriterLock( Timeout.Infinite );
                     if( mapScriptPath.ContainsKey( strScriptPath ) )
                     {
                         ////////////////////////////////////
@@ -473,7 +473,7 @@ namespace ManagedAppContainer
                             // File check
                             if( !File.Exists( strScriptPath ) )
                             {
-                                rwlMapScriptPath.UpgradeToWriterLock( -1 );
+                                rwlMapScriptPath.UpgradeToWriterLock( Timeout.Infinite );
                                 desc.Unload();
                                 mapScriptPath.Remove( strScriptPath );
                                 rwlMapScriptPath.ReleaseLock();
@@ -632,7 +632,7 @@ namespace ManagedAppContainer
             // Runs on a pool thread and takes the writer lock for the whole compile, so every
             // request for any script waits until it finishes. This keeps readers from seeing a
             // half-built descriptor.
-            rwlMapScriptPath.AcquireWriterLock( -1 );
+            rwlMapScriptPath.AcquireWriterLock( Timeout.Infinite );
             try
             {
                 // Ability of the search key to be made
