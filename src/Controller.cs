@@ -56,7 +56,7 @@ namespace ManagedAppContainer
         private CodeDomProvider providerVisualBasic;
         private CodeDomProvider providerJScript;
         // Assembly path
-        private readonly String thisAssemblyPath = String.Copy(Path.GetFileName(Assembly.GetExecutingAssembly().CodeBase));
+        private readonly String thisAssemblyPath = Path.GetFileName(Assembly.GetExecutingAssembly().CodeBase);
         // Assembly list under the GAC control
         private ArrayList listAssemblyDllNameInGAC;
 
@@ -685,7 +685,7 @@ namespace ManagedAppContainer
                 // You assume dll and do not output exe
                 cp.GenerateExecutable = false;
                 // Decition of the file name of the stock destination
-                String strAssemblyPath = Path.ChangeExtension( String.Copy( strScriptPath ), "dll" );
+                String strAssemblyPath = Path.ChangeExtension( strScriptPath, "dll" );
                 
                 // Delete of previous file
                 if( File.Exists( strAssemblyPath ) )
