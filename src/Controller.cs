@@ -81,7 +81,7 @@ namespace ManagedAppContainer
         /// <summary>
         /// Search the folder path in the assemblies
         /// </summary>
-        private void GetSubdir( String dir, ArrayList asms )
+        private void CollectAssemblies( String dir, ArrayList asms )
         {
             // Folders of native images and of unrelated product installs are skipped along with
             // everything beneath them, since the return comes before the recursion.
@@ -93,22 +93,22 @@ namespace ManagedAppContainer
                 return;
             }
             // Search the folder path in the dll files
-            String[] dar = Directory.GetFiles( dir, "*.dll" );
-            for( int i=0; i<dar.Length; i++ )
+            String[] dllPaths = Directory.GetFiles( dir, "*.dll" );
+            for( int i=0; i<dllPaths.Length; i++ )
             {
                 // Only System* and Microsoft* libraries are kept. Native images, resource
                 // satellites and wrapper or thunk libraries are left out of the reference list.
                 if( 
-                    ( dar[i].IndexOf( "\\System" ) != -1 
-                    || dar[i].IndexOf( "\\Microsoft" ) != -1
-                    )&& dar[i].IndexOf( "\\Microsoft.DirectX" ) == -1
-                    && dar[i].IndexOf( "NativeImages" ) == -1
-                    && dar[i].IndexOf( ".ni.dll" ) == -1
-                    && dar[i].IndexOf( "VisualStudio" ) == -1
-                    && dar[i].IndexOf( ".Thunk.dll" ) == -1
-                    && dar[i].IndexOf( ".Wrapper.dll" ) == -1
-                    && dar[i].IndexOf( ".Resources.dll" ) == -1
-                    && dar[i].IndexOf( ".resources.dll" ) == -1
+                    ( dllPaths[i].IndexOf( "\\System" ) != -1 
+                    || dllPaths[i].IndexOf( "\\Microsoft" ) != -1
+                    )&& dllPaths[i].IndexOf( "\\Microsoft.DirectX" ) == -1
+                    && dllPaths[i].IndexOf( "NativeImages" ) == -1
+                    && dllPaths[i].IndexOf( ".ni.dll" ) == -1
+                    && dllPaths[i].IndexOf( "VisualStudio" ) == -1
+                    && dllPaths[i].IndexOf( ".Thunk.dll" ) == -1
+                    && dllPaths[i].IndexOf( ".Wrapper.dll" ) == -1
+                    && dllPaths[i].IndexOf( ".Resources.dll" ) == -1
+                    && dllPaths[i].IndexOf( ".resources.dll" ) == -1
                     )
                 {
                     // Refer those files
@@ -117,7 +117,7 @@ namespace ManagedAppContainer
                     // not stop the scan.
                     try
                     {
-                        asm = Assembly.LoadFrom( dar[i] );
+                        asm = Assembly.LoadFrom( dllPaths[i] );
                         if( asm != null )
                         {
                             asms.Add( asm );
@@ -129,28 +129,28 @@ namespace ManagedAppContainer
                 }
             }
             // Recursion of the folder
-            String [] car = Directory.GetDirectories( dir );
-            for( int j=0; j<car.Length; j++ )
+            String [] subdirPaths = Directory.GetDirectories( dir );
+            for( int j=0; j<subdirPaths.Length; j++ )
             {
-                GetSubdir( car[j], asms );
+                CollectAssemblies( subdirPaths[j], asms );
             }
 		}
 
         /// <summary>
         /// So, it is omitted except for the folder path containing the target assembly
         /// </summary>
-        private void GetSubdir2( String dir, ArrayList asms, ArrayList target )
+        private void CollectTargetAssemblies( String dir, ArrayList asms, ArrayList target )
         {
             if( dir.IndexOf( "NativeImages" ) != -1 )
             {
                 return;
             }
             // Search the folder path in the dll files
-            String[] dar = Directory.GetFiles( dir, "*.dll" );
-            for( int i=0; i<dar.Length; i++ )
+            String[] dllPaths = Directory.GetFiles( dir, "*.dll" );
+            for( int i=0; i<dllPaths.Length; i++ )
             {
-                if( dar[i].IndexOf( "NativeImages" ) == -1
-                    && dar[i].IndexOf( ".ni.dll" ) == -1
+                if( dllPaths[i].IndexOf( "NativeImages" ) == -1
+                    && dllPaths[i].IndexOf( ".ni.dll" ) == -1
                     )
                 {
                     // Refer those files
@@ -159,12 +159,12 @@ namespace ManagedAppContainer
                     // "System.Xml.dll".
                     foreach( String s in target )
                     {
-                        if( s == Path.GetFileName( dar[i] ) )
+                        if( s == Path.GetFileName( dllPaths[i] ) )
                         {
                             Assembly asm = null;
                             try
                             {
-                                asm = Assembly.LoadFrom( dar[i] );
+                                asm = Assembly.LoadFrom( dllPaths[i] );
                                 if( asm != null )
                                 {
                                     asms.Add( asm );
@@ -186,10 +186,10 @@ namespace ManagedAppContainer
                 }
             }
             // Recursion of the folder
-            String [] car = Directory.GetDirectories( dir );
-            for( int j=0; j<car.Length; j++ )
+            String [] subdirPaths = Directory.GetDirectories( dir );
+            for( int j=0; j<subdirPaths.Length; j++ )
             {
-                GetSubdir2( car[j], asms, target );
+                CollectTargetAssemblies( subdirPaths[j], asms, target );
             }
         }
 
@@ -214,7 +214,7 @@ namespace ManagedAppContainer
 
                 try
                 {
-                    this.GetSubdir( assemblyRootPath, asmlistTemp );
+                    this.CollectAssemblies( assemblyRootPath, asmlistTemp );
                 }
                 catch( Exception )
                 {
@@ -258,7 +258,7 @@ namespace ManagedAppContainer
 
                 try
                 {
-                    this.GetSubdir2( assemblyRootPath, asmlistTemp, usablelist );
+                    this.CollectTargetAssemblies( assemblyRootPath, asmlistTemp, usablelist );
                 }
                 catch( Exception )
                 {
