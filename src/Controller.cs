@@ -374,11 +374,11 @@ namespace ManagedAppContainer
                             // Execution of the Execute method
                             try
                             {
-                                Hashtable newht = new Hashtable();
+                                Hashtable mapEnvironment = new Hashtable();
                                 // REMOTE_ADDR carries the caller address as the raw bytes
                                 // received, not as a string.
-                                newht.Add( "REMOTE_ADDR", strIPAddress );
-                                proxy.Execute( strEntityBody, newht, ref strRequestParameterAndOutput );
+                                mapEnvironment.Add( "REMOTE_ADDR", strIPAddress );
+                                proxy.Execute( strEntityBody, mapEnvironment, ref strRequestParameterAndOutput );
                             }
                             catch( Exception e )
                             {
@@ -428,9 +428,9 @@ namespace ManagedAppContainer
                                 // Execution of the Execute method
                                 try
                                 {
-                                    Hashtable newht = new Hashtable();
-                                    newht.Add( "REMOTE_ADDR", strIPAddress );
-                                    proxy.Execute( strEntityBody, newht, ref strRequestParameterAndOutput );
+                                    Hashtable mapEnvironment = new Hashtable();
+                                    mapEnvironment.Add( "REMOTE_ADDR", strIPAddress );
+                                    proxy.Execute( strEntityBody, mapEnvironment, ref strRequestParameterAndOutput );
                                 }
                                 catch( Exception e )
                                 {
@@ -510,9 +510,9 @@ namespace ManagedAppContainer
                             // Execution of the Execute method
                             try
                             {
-                                Hashtable newht = new Hashtable();
-                                newht.Add( "REMOTE_ADDR", strIPAddress );
-                                proxy.Execute( strEntityBody, newht, ref strRequestParameterAndOutput );
+                                Hashtable mapEnvironment = new Hashtable();
+                                mapEnvironment.Add( "REMOTE_ADDR", strIPAddress );
+                                proxy.Execute( strEntityBody, mapEnvironment, ref strRequestParameterAndOutput );
                             }
                             catch( Exception e )
                             {
@@ -588,9 +588,9 @@ namespace ManagedAppContainer
                             // Execution of the Execute method
                             try
                             {
-                                Hashtable newht = new Hashtable();
-                                newht.Add( "REMOTE_ADDR", strIPAddress );
-                                proxy.Execute( strEntityBody, newht, ref strRequestParameterAndOutput );
+                                Hashtable mapEnvironment = new Hashtable();
+                                mapEnvironment.Add( "REMOTE_ADDR", strIPAddress );
+                                proxy.Execute( strEntityBody, mapEnvironment, ref strRequestParameterAndOutput );
                             }
                             catch( Exception e )
                             {
