@@ -55,8 +55,8 @@ namespace ManagedAppContainer
         private CodeDomProvider providerCSharp;
         private CodeDomProvider providerVisualBasic;
         private CodeDomProvider providerJScript;
-        // Assembly path
-        private readonly String thisAssemblyPath = Path.GetFileName(Assembly.GetExecutingAssembly().CodeBase);
+        // Assembly file name
+        private readonly String thisAssemblyFileName = Path.GetFileName(Assembly.GetExecutingAssembly().CodeBase);
         // Assembly list under the GAC control
         private ArrayList listAssemblyDllNameInGAC;
 
@@ -712,8 +712,8 @@ namespace ManagedAppContainer
                 sb.Append( "MAC" + Guid.NewGuid().ToString() + ".dll" );
                 String tmpAssemblyPath = sb.ToString();
                 cp.OutputAssembly = tmpAssemblyPath;
-                // Set the assembly path in the reference destination
-                cp.ReferencedAssemblies.Add( thisAssemblyPath );
+                // Set the assembly file name in the reference destination
+                cp.ReferencedAssemblies.Add( thisAssemblyFileName );
 
                 // Set the assembly of GAC control in the reference destination
                 foreach( String s in listAssemblyDllNameInGAC )
