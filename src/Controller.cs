@@ -790,7 +790,7 @@ namespace ManagedAppContainer
         private static void CallbackCompileScript(Object obj)
         {
             CompileScriptState css = (CompileScriptState) obj;
-            css.c.CompileScript( css.nLanguage, css.strScriptPath );
+            css.controller.CompileScript( css.nLanguage, css.strScriptPath );
         }
 
         /// <summary>
@@ -806,12 +806,12 @@ namespace ManagedAppContainer
             /// <param name="s">Script path</param>
             public CompileScriptState( Controller cc, int n, String s )
             {
-                c = cc;
+                controller = cc;
                 nLanguage = n;
                 strScriptPath = s;
             }
 
-            public Controller   c;
+            public Controller   controller;
             public int          nLanguage;
             public String       strScriptPath;
         }
