@@ -341,12 +341,13 @@ namespace ManagedAppContainer
                         {
                             // A changed assembly is reloaded under the writer lock, and the time is
                             // checked again there, since another request may have reloaded it
-                            if( File.GetLastWriteTime( strScriptPath ).CompareTo( desc.modification ) > 0 )
+                            DateTime lastWriteTime = File.GetLastWriteTime( strScriptPath );
+                            if( lastWriteTime.CompareTo( desc.modification ) > 0 )
                             {
                                 rwlMapScriptPath.UpgradeToWriterLock( Timeout.Infinite );
                             }
                             // Assembly was changed
-                            if( File.GetLastWriteTime( strScriptPath ).CompareTo( desc.modification ) > 0 )
+                            if( lastWriteTime.CompareTo( desc.modification ) > 0 )
                             {
                                 // AppDomain stop
                                 desc.Unload();
